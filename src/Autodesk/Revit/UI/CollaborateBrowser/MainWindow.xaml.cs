@@ -1,5 +1,3 @@
-using Autodesk.Collaborate.Interfaces;
-using Autodesk.Collaborate.Interfaces.Browser;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.UI.CollaborateBrowser.BrowserInterface;
@@ -186,6 +184,19 @@ namespace Autodesk.Revit.UI.CollaborateBrowser
             Uri uri = new Uri(path + @".\BrowserResources\index.html", UriKind.Absolute);
 
             this.WebBrowser.Source = uri;
+        }
+
+        // The page's document exists once it has loaded: hide its context menu. OnClosing removes
+        // this same handler.
+        private void WebBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            HTMLDocumentEvents2_Event oDoc = this.WebBrowser.Document as HTMLDocumentEvents2_Event;
+
+            if (null != oDoc)
+            {
+                ComAwareEventInfo comAwareEventInfo = new ComAwareEventInfo(typeof(HTMLDocumentEvents2_Event), "oncontextmenu");
+                comAwareEventInfo.AddEventHandler(oDoc, handler);
+            }
         }
 
         // To enable keyboard navigaiton on WebBrowser while using Revit, we need to Capture keyboard events and TranslateAccelerator to the WebBrowser

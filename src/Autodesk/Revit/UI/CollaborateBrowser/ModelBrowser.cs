@@ -6,11 +6,9 @@ using System.Threading.Tasks;
 using System.Reflection;
 
 using Autodesk.RevitServer.Management.Client;
-using Autodesk.RevitServer.Management.Client.Http;
 using Autodesk.RevitServer.Versioning.Client;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Services;
-using Autodesk.Revit.DB.Collaborate.Exceptions;
 using Autodesk.Revit.UI.CollaborateBrowser.Services;
 
 using System.Threading;

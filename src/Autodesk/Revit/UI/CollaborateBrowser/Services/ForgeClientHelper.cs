@@ -1,8 +1,6 @@
 using Autodesk.C4R.Client;
 using Autodesk.C4R.Client.Forge;
 using Autodesk.C4R.Client.Forge.Model;
-using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.JsonApi.Model;
 using Autodesk.Bcg;
@@ -14,8 +12,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using UserSettings;
-using Autodesk.Bcg.Revit.Extensions;
 
 
 using static Autodesk.Revit.UI.CollaborateBrowser.Services.ForgeClientHelper;
