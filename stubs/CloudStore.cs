@@ -20,11 +20,11 @@ namespace Stubs
 
         public static CloudStore Instance => instance.Value;
 
-        public string User;
-        public bool HasAccess;
-        public Dictionary<string, bool> FeatureFlags = new Dictionary<string, bool>();
-        public List<StoredHub> Hubs = new List<StoredHub>();
-        public List<StoredProject> Projects = new List<StoredProject>();
+        public string User { get; set; }
+        public bool HasAccess { get; set; }
+        public Dictionary<string, bool> FeatureFlags { get; set; } = new Dictionary<string, bool>();
+        public List<StoredHub> Hubs { get; set; } = new List<StoredHub>();
+        public List<StoredProject> Projects { get; set; } = new List<StoredProject>();
 
         private static CloudStore Load()
         {
@@ -49,27 +49,27 @@ namespace Stubs
 
     internal class StoredHub
     {
-        public string Id;
-        public string Name;
+        public string Id { get; set; }
+        public string Name { get; set; }
     }
 
     internal class StoredProject
     {
-        public Guid Id;
-        public string Name;
-        public string HubId;
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string HubId { get; set; }
         /// <summary>The project's id in the hub's service; none leaves it without an external service.</summary>
-        public string ServiceId;
-        public string Url;
-        public bool NeedsUpgrade;
-        public List<StoredModel> Models = new List<StoredModel>();
+        public string ServiceId { get; set; }
+        public string Url { get; set; }
+        public bool NeedsUpgrade { get; set; }
+        public List<StoredModel> Models { get; set; } = new List<StoredModel>();
     }
 
     internal class StoredModel : Model
     {
-        public List<ModelVersion> Versions = new List<ModelVersion>();
+        public List<ModelVersion> Versions { get; set; } = new List<ModelVersion>();
         /// <summary>The lineage that the docs item carries, where it is not the management record's.</summary>
-        public string DocsLineageURN;
+        public string DocsLineageURN { get; set; }
 
         /// <summary>A copy for a caller, so that what it changes stays out of the store.</summary>
         internal Model Snapshot()

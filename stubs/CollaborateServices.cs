@@ -118,10 +118,10 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             return AdWebServicesBase.GetInstance().SignedInUser;
         }
 
-        /// <summary>Hands the URL to the system's browser.</summary>
+        /// <summary>Hands the URL to the system's browser, through the desktop's opener.</summary>
         public static void OpenURL(string url)
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start("xdg-open", "\"" + url + "\"");
         }
 
         /// <summary>Opens the URL through the sign-in redirect, so that the page opens signed in.</summary>
