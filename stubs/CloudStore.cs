@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.C4R.Client.Forge.Model;
 using Autodesk.RevitServer.Management.Client.ObjectModel;
 using Autodesk.RevitServer.Versioning.Client.ObjectModel;
 using Newtonsoft.Json;
@@ -23,7 +24,7 @@ namespace Stubs
         public string User { get; set; }
         public bool HasAccess { get; set; }
         public Dictionary<string, bool> FeatureFlags { get; set; } = new Dictionary<string, bool>();
-        public List<StoredHub> Hubs { get; set; } = new List<StoredHub>();
+        public List<Hub> Hubs { get; set; } = new List<Hub>();
         public List<StoredProject> Projects { get; set; } = new List<StoredProject>();
 
         private static CloudStore Load()
@@ -45,12 +46,6 @@ namespace Stubs
         {
             return FindProject(projectId).Models.FirstOrDefault(m => m.Id == modelId) ?? throw new KeyNotFoundException($"Unknown model {modelId} in project {projectId}");
         }
-    }
-
-    internal class StoredHub
-    {
-        public string Id { get; set; }
-        public string Name { get; set; }
     }
 
     internal class StoredProject

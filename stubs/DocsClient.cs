@@ -148,7 +148,7 @@ namespace Autodesk.C4R.Client.Forge
 
         public Task<GetHubsResponse> GetHubsAsync(GetHubsRequest request, CancellationToken token = default(CancellationToken))
         {
-            return Request(token, () => new GetHubsResponse { Hubs = Store.Hubs.Select(h => new Hub { Id = h.Id, Name = h.Name }).ToList() });
+            return Request(token, () => new GetHubsResponse { Hubs = Store.Hubs.ToList() });
         }
 
         /// <summary>The hub's projects; each project resource of the document holds its URL in a projectUrl relationship.</summary>
