@@ -50,13 +50,7 @@ namespace CollaborateBrowser.Tests
             ScriptHelper page = Page();
             page.publishModelLatestVersion(Pier, Unknown);
 
-            Exception error = null;
-            for (int i = 0; i < 100 && error == null; i++)
-            {
-                error = Record.Exception(() => page.getPublishModelStatus(Unknown));
-                Thread.Sleep(50);
-            }
-            Assert.NotNull(error);
+            Assert.NotNull(Record.Exception(() => PollPublishStatus(Unknown)));
             Assert.Null(page.getPublishModelStatus(Unknown));
         }
 
