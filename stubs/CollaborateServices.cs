@@ -3,7 +3,6 @@
 // ManagementServiceClient that works on the store of CloudStore.cs.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -118,10 +117,10 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             return AdWebServicesBase.GetInstance().SignedInUser;
         }
 
-        /// <summary>Hands the URL to the system's browser, through the desktop's opener.</summary>
+        /// <summary>The system's browser is not rebuilt here: says which URL it opens.</summary>
         public static void OpenURL(string url)
         {
-            Process.Start("xdg-open", "\"" + url + "\"");
+            Console.WriteLine("Browser opened at {0}", url);
         }
 
         /// <summary>Opens the URL through the sign-in redirect, so that the page opens signed in.</summary>

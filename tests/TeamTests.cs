@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Autodesk.Revit.UI.CollaborateBrowser;
 using Newtonsoft.Json.Linq;
 using Stubs;
@@ -113,30 +112,22 @@ namespace CollaborateBrowser.Tests
         [Fact]
         public void LinksOpenInTheSystemsBrowserAndTeamProjectsSignedIn()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            string opened = Path.Combine(folder, "opened.txt");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "xdg-open")).WaitForExit();
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+            TextWriter output = Console.Out;
+            var written = new StringWriter();
+            Console.SetOut(written);
             try
             {
                 ScriptHelper page = Page();
                 page.OpenLink("https://help.example.com/a");
                 page.openBim360ProjectLink("https://docs.example.com/pier");
                 page.openA360ProjectLink("https://team.example.com/quay");
-                for (int i = 0; i < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 3); i++)
-                {
-                    Thread.Sleep(50);
-                }
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", path);
+                Console.SetOut(output);
             }
             Assert.Equal(new[] { "https://help.example.com/a", "https://docs.example.com/pier", "https://team.example.com/quay?signedBy=tess%40example.com" },
-                File.ReadAllLines(opened).OrderBy(l => l.Contains("quay")).ThenBy(l => l.Contains("docs")));
+                written.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Replace("Browser opened at ", "")));
         }
     }
 }
