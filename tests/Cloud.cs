@@ -52,6 +52,23 @@ namespace CollaborateBrowser.Tests
             return null;
         }
 
+        /// <summary>What the action prints on standard output.</summary>
+        public static string Printed(Action action)
+        {
+            TextWriter output = Console.Out;
+            var written = new StringWriter();
+            Console.SetOut(written);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+            return written.ToString();
+        }
+
         public static JToken Json(string json)
         {
             return JToken.Parse(json);

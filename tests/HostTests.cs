@@ -56,18 +56,7 @@ namespace CollaborateBrowser.Tests
         [Fact]
         public void LaunchHelpOpensTheContext()
         {
-            TextWriter output = Console.Out;
-            var written = new StringWriter();
-            Console.SetOut(written);
-            try
-            {
-                ScriptHelper.GetInstance().launchHelp("publish.help");
-            }
-            finally
-            {
-                Console.SetOut(output);
-            }
-            Assert.Contains("publish.help", written.ToString());
+            Assert.Contains("publish.help", Cloud.Printed(() => ScriptHelper.GetInstance().launchHelp("publish.help")));
         }
     }
 }

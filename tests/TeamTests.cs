@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.UI.CollaborateBrowser;
 using Newtonsoft.Json.Linq;
@@ -112,22 +111,15 @@ namespace CollaborateBrowser.Tests
         [Fact]
         public void LinksOpenInTheSystemsBrowserAndTeamProjectsSignedIn()
         {
-            TextWriter output = Console.Out;
-            var written = new StringWriter();
-            Console.SetOut(written);
-            try
+            ScriptHelper page = Page();
+            string printed = Printed(() =>
             {
-                ScriptHelper page = Page();
                 page.OpenLink("https://help.example.com/a");
                 page.openBim360ProjectLink("https://docs.example.com/pier");
                 page.openA360ProjectLink("https://team.example.com/quay");
-            }
-            finally
-            {
-                Console.SetOut(output);
-            }
+            });
             Assert.Equal(new[] { "https://help.example.com/a", "https://docs.example.com/pier", "https://team.example.com/quay?signedBy=tess%40example.com" },
-                written.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Replace("Browser opened at ", "")));
+                printed.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Replace("Browser opened at ", "")));
         }
     }
 }
