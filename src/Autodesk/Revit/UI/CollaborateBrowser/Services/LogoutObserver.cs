@@ -29,8 +29,12 @@ namespace Autodesk.Revit.UI.CollaborateBrowser.Services
         public void LoggedOut()
         {
             // GetInstance creates a new window when none is open, so the window reference here is
-            // never null.
-            MainWindow.GetInstance().WebBrowser.InvokeScript("handleLogout");
+            // never null. As in LoggedIn, the page is called only once the browser has loaded: a
+            // launch whose sign-in failed leaves this observer added with no page to call.
+            if (MainWindow.GetInstance().WebBrowser.IsLoaded)
+            {
+                MainWindow.GetInstance().WebBrowser.InvokeScript("handleLogout");
+            }
         }
 
         public Guid GetId()
